@@ -1,0 +1,6 @@
+using System;
+
+namespace ZenroRex.Services
+{
+    public sealed record TunnelAssignment(string Id, Uri TargetUrl, Uri RelayUrl, string BridgeToken, DateTimeOffset ExpiresAt);
+}

@@ -1,0 +1,4 @@
+namespace ZenroRex.Models;
+
+public record DeviceRegistrationStatusResponse(
+    string DeviceRegistrationStatus);

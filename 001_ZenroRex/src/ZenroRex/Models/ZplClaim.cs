@@ -1,0 +1,3 @@
+namespace ZenroRex.Models;
+
+public record ZplClaim(string Zpl, string? TargetHost, int? TargetPort);

@@ -1,0 +1,7 @@
+namespace ZenroRex.Models;
+
+public record ZplPrintNotification(
+    string JobId,
+    string Printer,
+    DateTimeOffset ExpiresAt,
+    string? Traceparent = null);

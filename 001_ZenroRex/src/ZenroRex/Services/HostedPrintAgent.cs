@@ -1,0 +1,11 @@
+using System.Security.Cryptography;
+using System.Text.Encodings.Web;
+
+namespace ZenroRex.Services;
+
+public enum PrintAgentPairingStatus
+{
+    Registering,
+    ReadyForBoarding,
+    Boarded,
+}

@@ -1,0 +1,10 @@
+namespace ZenroRex.Services;
+
+public enum TunnelEndReason
+{
+    Closed,
+    Expired,
+    Replaced,
+    Rejected,
+    Stopped,
+}
