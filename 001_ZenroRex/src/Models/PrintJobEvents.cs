@@ -27,3 +27,8 @@ public record PrintSettings(
 /// Payload for the admin remote-access toggle.
 /// </summary>
 public record RemoteAccessRequest(bool Enabled);
+
+/// <summary>
+/// Payload for choosing the default printer.
+/// </summary>
+public record DefaultPrinterRequest(string? Printer);

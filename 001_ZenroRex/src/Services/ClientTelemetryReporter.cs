@@ -28,7 +28,7 @@ public sealed partial class ClientTelemetryReporter: BackgroundService {
         this.auth = auth;
         this.logger = logger;
         _http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
-        _baseUrl = config["SnowbeeBaseUrl"]?.TrimEnd('/') ?? throw new InvalidOperationException("SnowbeeBaseUrl is not configured.");
+        _baseUrl = config["NorverioBaseUrl"]?.TrimEnd('/') ?? throw new InvalidOperationException("NorverioBaseUrl is not configured.");
     }
 
     private static uint ReadGuiResources(IntPtr process, uint kind) {

@@ -1,7 +1,7 @@
 namespace ZenroRex.Services;
 
 using System.Linq;
-using SnowBee.CrashReporting;
+using NorveRio.CrashReporting;
 
 using Microsoft.Extensions.Logging;
 
@@ -35,7 +35,7 @@ public sealed class FatalHostCrashLoggerProvider(CrashReporter crashes): ILogger
         public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter)
             where TState: notnull {
             if (IsEnabled(logLevel) && exception != null && eventId.Name == "BackgroundServiceStoppingHost") {
-                crashes.Capture(exception, "host.background_service", fatal: true);
+                crashes.Capture(exception, "host.background_service", isTerminating: true);
             }
         }
     }

@@ -66,7 +66,7 @@ public sealed class BridgeMessageLoggerProvider(ClientTelemetryQueue telemetry)
                         { attributes[key] = SafeTelemetryText(value.ToString()!, 500); }
                     }
                 }
-                telemetry.Add(new("bridge.log", severity, attributes,
+                telemetry.Add(new ClientTelemetryEvent("bridge.log", severity, attributes,
                     exception?.GetType().FullName,
                     exception?.Message is { } exceptionMessage
                         ? SafeTelemetryText(exceptionMessage, 2000) : null,

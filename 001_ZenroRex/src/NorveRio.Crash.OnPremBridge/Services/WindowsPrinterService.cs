@@ -1,6 +1,6 @@
 using Microsoft.Win32;
 using ZenroRex.Models;
-using static ZenroRex.Services.WindowsPrinterSpooler;
+using static ZenroRex.Services.WindowsSpooler;
 
 namespace ZenroRex.Services;
 

@@ -140,7 +140,7 @@ public class NorverioSseListener : BackgroundService
                     try
                     {
                         using var doc = JsonDocument.Parse(args.Message.Data);
-                        if (doc.RootElement.TryGetProperty("pdfUrl", out _)
+                        if (doc.RootElement.TryGetProperty("pdfUrl", out var _)
                             || (doc.RootElement.TryGetProperty("payloadType", out var payloadType)
                                 && payloadType.ValueKind == JsonValueKind.String
                                 && payloadType.GetString() == "ZPL"))

@@ -26,7 +26,7 @@ public partial class PrintJobStore
 
     public void SaveCompleted(PrintJob job,string? norverioJobId=null,string? parentTraceparent=null)
     {
-        if(job.Status is not (PrintJobStatus.Delivered or PrintJobStatus.Failed))
+        if(job.Status is not (PrintJobStatus.Completed or PrintJobStatus.Failed))
         {
             return;
         }
@@ -92,7 +92,7 @@ public partial class PrintJobStore
             var keysByJobId=_idempotencyKeys.ToDictionary(entry=>entry.Value,entry=>entry.Key);
             var now=_time.GetUtcNow();
             var saved=new SavedPrintState(
-                _jobs.Values.Where(job=>job.Status is PrintJobStatus.Delivered or PrintJobStatus.Failed&&(job.ExpiresAt??job.CreatedAt+HistoryLifetime)>now)
+                _jobs.Values.Where(job=>job.Status is PrintJobStatus.Completed or PrintJobStatus.Failed&&(job.ExpiresAt??job.CreatedAt+HistoryLifetime)>now)
                     .Select(job=>new SavedPrintJob(job,keysByJobId.GetValueOrDefault(job.Id)))
                     .ToArray(),
                 _pendingReports.Values.ToArray());
@@ -215,7 +215,7 @@ public partial class PrintJobStore
             _pendingReports.Remove(key);
         }
         var cutoff=now-HistoryLifetime;
-        var completed=_history.Select(id=>_jobs[id]).Where(job=>job.Status is PrintJobStatus.Delivered or PrintJobStatus.Failed)
+        var completed=_history.Select(id=>_jobs[id]).Where(job=>job.Status is PrintJobStatus.Completed or PrintJobStatus.Failed)
             .OrderByDescending(job=>job.CompletedAt??job.CreatedAt).ThenByDescending(job=>job.CreatedAt).ToArray();
         if(completed.Length==0&&_history.Count==_jobs.Count)
         {
@@ -228,7 +228,7 @@ public partial class PrintJobStore
                 _history.Remove(completed[index].Id);
             }
         }
-        foreach(var key in _idempotencyKeys.Where(entry=>_jobs[entry.Value] is{Status:PrintJobStatus.Delivered or PrintJobStatus.Failed} job
+        foreach(var key in _idempotencyKeys.Where(entry=>_jobs[entry.Value] is{Status:PrintJobStatus.Completed or PrintJobStatus.Failed} job
             &&(job.ExpiresAt??job.CreatedAt+HistoryLifetime)<=now)
             .Select(entry=>entry.Key).ToArray())
         {
@@ -241,7 +241,7 @@ public partial class PrintJobStore
         var referencedIds=_idempotencyKeys.Values.ToHashSet();
         foreach(var (id,job) in _jobs.ToArray())
         {
-            if(!_history.Contains(id)&&!referencedIds.Contains(id)&&job.Status is PrintJobStatus.Delivered or PrintJobStatus.Failed)
+            if(!_history.Contains(id)&&!referencedIds.Contains(id)&&job.Status is PrintJobStatus.Completed or PrintJobStatus.Failed)
             {
                 _jobs.Remove(id);
             }

@@ -165,7 +165,7 @@ try
     crashIdentity.SessionChanged += () =>
     {
         var session = crashIdentity.GetValidAccessToken();
-        crashes?.SetIdentity(session?.AccessToken, session?.ClientId);
+        crashes?.SetIdentity(session?.AccessToken, session?.PrintAgentId);
     };
     // Publish the port only once the host is listening, so an activation probe
     // never finds a published port that is not yet bound.
@@ -276,7 +276,7 @@ try
         "/api/remote-access/connections/{id}/close",
         async (string id, TunnelService tunnels, HttpContext context, ILogger<TunnelService> logger) =>
         {
-            return await tunnels.CloseConnectionAsync(id, context.RequestAborted)
+            return await tunnels.CloseOnBridgeAsync(id, context.RequestAborted)
                 ? Results.Accepted()
                 : Results.NotFound();
         });
@@ -302,7 +302,7 @@ try
     {
         using var trace = telemetry.StartTrace(
             "bridge.print.request",
-            traceparent: httpContext.Request.Headers["traceparent"].ToString());
+            parentTraceparent: httpContext.Request.Headers["traceparent"].ToString());
         var jobId = Guid.NewGuid();
         var norverioJobId = string.IsNullOrWhiteSpace(payload.JobId) ? null : payload.JobId;
         var cloudSessionToken = norverioJobId is null
@@ -315,7 +315,7 @@ try
         if (norverioJobId is not null &&
             (cloudSessionToken.IsCancellationRequested ||
                 cloudSession is null ||
-                claimedAgent.Length > 0 && claimedAgent != cloudSession.Value.ClientId))
+                claimedAgent.Length > 0 && claimedAgent != cloudSession.Value.PrintAgentId))
         {
             return Results.Json(
                 new { error = "The bridge is not paired with NorveRio." },
@@ -335,7 +335,7 @@ try
             var duplicate = store.GetDuplicate(norverioJobId);
             if (duplicate is not null)
             {
-                if (duplicate.Status == PrintJobStatus.Accepted &&
+                if (duplicate.Status == PrintJobStatus.Queued &&
                     !duplicate.HasExecutionOwner)
                 {
                     httpContext.Response.Headers.RetryAfter = "1";
@@ -397,7 +397,7 @@ try
             }
             if (!added)
             {
-                if (recordedJob.Status == PrintJobStatus.Accepted &&
+                if (recordedJob.Status == PrintJobStatus.Queued &&
                     !recordedJob.HasExecutionOwner)
                 {
                     httpContext.Response.Headers.RetryAfter = "1";

@@ -46,7 +46,7 @@ public sealed class PrintJobStatusReporter : BackgroundService
         DateTimeOffset? expiresAt,
         string? parentTraceparent)
     {
-        if (status is not (PrintJobStatus.SUCCEEDED or PrintJobStatus.FAILED))
+        if (status is not (PrintJobStatus.Completed or PrintJobStatus.Failed))
             return;
 
         var now = DateTimeOffset.UtcNow;
@@ -145,8 +145,8 @@ public sealed class PrintJobStatusReporter : BackgroundService
                 ["attempt"] = (report.Attempts + 1).ToString(),
                 ["status"] = report.Status.ToString()
             },
-            continueTrace: false,
-            explicitParentTraceparent: report.ParentTraceparent);
+            durable: false,
+            parentTraceparent: report.ParentTraceparent);
         var baseUrl = _config["NorverioBaseUrl"]?.TrimEnd('/');
         if (baseUrl == null ||
             _authService.GetValidAccessToken() is not (var accessToken, var tenantSlug, _))

@@ -1,0 +1,144 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Text.Json.Nodes;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ZenroRex.Tests;
+
+/// <summary>A built program of this solution, started as its own process on a loopback port.</summary>
+public sealed class RunningProgram : IAsyncDisposable
+{
+    private static readonly string Configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
+    private static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../.."));
+    private readonly Process _process;
+    private readonly StringWriter _output = new();
+
+    private RunningProgram(Process process, string baseUrl)
+    {
+        _process = process;
+        BaseUrl = baseUrl;
+        Http = new HttpClient { BaseAddress = new Uri(baseUrl) };
+        process.OutputDataReceived += (_, line) => { lock (_output) _output.WriteLine(line.Data); };
+        process.ErrorDataReceived += (_, line) => { lock (_output) _output.WriteLine(line.Data); };
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+    }
+
+    public string BaseUrl { get; }
+
+    public HttpClient Http { get; }
+
+    public string Output
+    {
+        get { lock (_output) return _output.ToString(); }
+    }
+
+    /// <summary>The bridge in Development on a free port, with a fresh data folder, against the given cloud.</summary>
+    public static async Task<RunningProgram> StartBridgeAsync(string cloudUrl, bool freshData = true,
+        string[]? arguments = null, Dictionary<string, string>? environment = null)
+    {
+        if (freshData)
+        {
+            var data = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "NorveRio", "OnPremBridge");
+            if (Directory.Exists(data)) Directory.Delete(data, recursive: true);
+        }
+        var port = FreePort();
+        var settings = new Dictionary<string, string>
+        {
+            ["ASPNETCORE_ENVIRONMENT"] = "Development",
+            ["DevelopmentDashboardPort"] = port.ToString(),
+            ["NorverioBaseUrl"] = cloudUrl
+        };
+        foreach (var (name, value) in environment ?? []) settings[name] = value;
+        return await StartAsync(Path.Combine(Root, "001_ZenroRex/src/bin", Configuration, "net10.0/ZenroRex.dll"),
+            arguments ?? ["--skip-update"], settings, $"http://127.0.0.1:{port}", "/api/health");
+    }
+
+    /// <summary>The cloud stand-in on a free port.</summary>
+    public static async Task<RunningProgram> StartCloudAsync(int tokenLifetimeSeconds = 3600)
+    {
+        var url = $"http://127.0.0.1:{FreePort()}";
+        return await StartAsync(Path.Combine(Root, "stubs/NorveRioCloud/bin", Configuration, "net10.0/NorveRioCloud.dll"),
+            ["--urls", url], new() { ["TokenLifetimeSeconds"] = tokenLifetimeSeconds.ToString() }, url, "/stub/telemetry");
+    }
+
+    private static async Task<RunningProgram> StartAsync(string program, string[] arguments,
+        Dictionary<string, string> environment, string baseUrl, string readyPath)
+    {
+        var start = new ProcessStartInfo("dotnet")
+        {
+            WorkingDirectory = Path.GetDirectoryName(program)!,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            UseShellExecute = false
+        };
+        start.ArgumentList.Add(program);
+        foreach (var argument in arguments) start.ArgumentList.Add(argument);
+        foreach (var (name, value) in environment) start.Environment[name] = value;
+        var running = new RunningProgram(Process.Start(start)!, baseUrl);
+        await running.WaitUntilAsync(async () =>
+        {
+            try { return (await running.Http.GetAsync(readyPath)).IsSuccessStatusCode; }
+            catch (HttpRequestException) { return false; }
+        }, $"{Path.GetFileName(program)} did not start");
+        return running;
+    }
+
+    /// <summary>Polls until the condition holds, or fails with what the program printed.</summary>
+    public async Task WaitUntilAsync(Func<Task<bool>> condition, string failure, int seconds = 30)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        while (!await condition())
+        {
+            if (DateTime.UtcNow > deadline || _process.HasExited)
+                throw new TimeoutException(failure + Environment.NewLine + Output);
+            await Task.Delay(200);
+        }
+    }
+
+    public async Task<JsonNode> GetJsonAsync(string path) => (await Http.GetFromJsonAsync<JsonNode>(path))!;
+
+    /// <summary>A local API change, with the header LocalApiBoundary asks for.</summary>
+    public async Task<HttpResponseMessage> SendAsync(HttpMethod method, string path, object? body = null)
+    {
+        using var request = new HttpRequestMessage(method, path)
+        {
+            Content = body is null ? null : JsonContent.Create(body)
+        };
+        request.Headers.Add("X-NorveRio-Local-Request", "1");
+        return await Http.SendAsync(request);
+    }
+
+    /// <summary>Registers this bridge with the cloud and boards it, as an operator does with the passphrase.</summary>
+    public async Task<JsonNode> PairAsync(RunningProgram cloud)
+    {
+        string? passphrase = null;
+        await WaitUntilAsync(async () =>
+            (passphrase = (string?)(await GetJsonAsync("/api/pairing"))["deviceCode"]) is not null, "no passphrase");
+        var boarded = await cloud.Http.PostAsJsonAsync("/stub/boardings", new { passphrase });
+        var agent = (await boarded.Content.ReadFromJsonAsync<JsonNode>())!;
+        await WaitUntilAsync(async () => (string?)(await GetJsonAsync("/api/pairing"))["status"] == "Boarded", "not boarded");
+        return agent;
+    }
+
+    private static int FreePort()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        return ((IPEndPoint)listener.LocalEndpoint).Port;
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        Http.Dispose();
+        if (!_process.HasExited)
+        {
+            _process.Kill(entireProcessTree: true);
+            await _process.WaitForExitAsync();
+        }
+        _process.Dispose();
+    }
+}
