@@ -395,6 +395,7 @@ sealed class Cloud(int tokenLifetimeSeconds)
         var header = Base64Url.Encode(JsonSerializer.SerializeToUtf8Bytes(new { alg = "HS256", typ = "JWT" }));
         var payload = Base64Url.Encode(JsonSerializer.SerializeToUtf8Bytes(new
         {
+            jti = Guid.NewGuid().ToString("N"),
             sub = registration.AgentId,
             sb_tenant = registration.TenantId,
             exp = DateTimeOffset.UtcNow.AddSeconds(TokenLifetimeSeconds).ToUnixTimeSeconds()

@@ -29,6 +29,8 @@ public sealed class RunningProgram : IAsyncDisposable
 
     public string BaseUrl { get; }
 
+    public int ProcessId => _process.Id;
+
     public HttpClient Http { get; }
 
     public string Output
