@@ -29,6 +29,9 @@ public sealed class RunningProgram : IAsyncDisposable
 
     public string BaseUrl { get; }
 
+    /// <summary>The spooler stand-in's folder: its printers file and, under out/, what was printed.</summary>
+    public string SpoolFolder { get; private set; } = "";
+
     public int ProcessId => _process.Id;
 
     public HttpClient Http { get; }
@@ -38,9 +41,12 @@ public sealed class RunningProgram : IAsyncDisposable
         get { lock (_output) return _output.ToString(); }
     }
 
-    /// <summary>The bridge in Development on a free port, with a fresh data folder, against the given cloud.</summary>
+    /// <summary>
+    /// The bridge in Development on a free port, with a fresh data folder, against the given cloud, with the
+    /// spooler and PowerShell stand-ins and the given printers (a name, then optionally a tab and an address).
+    /// </summary>
     public static async Task<RunningProgram> StartBridgeAsync(string cloudUrl, bool freshData = true,
-        string[]? arguments = null, Dictionary<string, string>? environment = null)
+        string[]? arguments = null, string[]? printers = null)
     {
         if (freshData)
         {
@@ -48,15 +54,35 @@ public sealed class RunningProgram : IAsyncDisposable
             if (Directory.Exists(data)) Directory.Delete(data, recursive: true);
         }
         var port = FreePort();
-        var settings = new Dictionary<string, string>
-        {
-            ["ASPNETCORE_ENVIRONMENT"] = "Development",
-            ["DevelopmentDashboardPort"] = port.ToString(),
-            ["NorverioBaseUrl"] = cloudUrl
-        };
-        foreach (var (name, value) in environment ?? []) settings[name] = value;
-        return await StartAsync(Path.Combine(Root, "001_ZenroRex/src/bin", Configuration, "net10.0/ZenroRex.dll"),
-            arguments ?? ["--skip-update"], settings, $"http://127.0.0.1:{port}", "/api/health");
+        var spool = Directory.CreateTempSubdirectory("winspool-").FullName;
+        File.WriteAllLines(Path.Combine(spool, "printers"), printers ?? ["Front desk", "Warehouse"]);
+        var bridge = await StartAsync(Path.Combine(Root, "001_ZenroRex/src/bin", Configuration, "net10.0/ZenroRex.dll"),
+            arguments ?? ["--skip-update"], new()
+            {
+                ["ASPNETCORE_ENVIRONMENT"] = "Development",
+                ["DevelopmentDashboardPort"] = port.ToString(),
+                ["NorverioBaseUrl"] = cloudUrl,
+                ["LD_LIBRARY_PATH"] = Path.Combine(Root, "stubs/winspool/bin/native"),
+                ["WINSPOOL_STUB_DIR"] = spool,
+                ["PATH"] = Path.Combine(Root, "stubs/powershell") + ":" + Environment.GetEnvironmentVariable("PATH")
+            }, $"http://127.0.0.1:{port}", "/api/health");
+        bridge.SpoolFolder = spool;
+        return bridge;
+    }
+
+    /// <summary>What the spooler stand-in wrote, by file name.</summary>
+    public string[] Printed() => Directory.Exists(Path.Combine(SpoolFolder, "out"))
+        ? Directory.GetFiles(Path.Combine(SpoolFolder, "out")).Select(path => Path.GetFileName(path)).Where(name => name[0] != '.').Order().ToArray()
+        : [];
+
+    /// <summary>Waits until the local job has finished, and returns it.</summary>
+    public async Task<JsonNode> FinishedJobAsync(HttpResponseMessage accepted)
+    {
+        var id = (string?)(await accepted.Content.ReadFromJsonAsync<JsonNode>())!["id"];
+        JsonNode? job = null;
+        await WaitUntilAsync(async () => (string?)(job = await GetJsonAsync($"/api/print-jobs/{id}"))["status"] is "Completed" or "Failed",
+            "the print job did not finish");
+        return job!;
     }
 
     /// <summary>The cloud stand-in on a free port.</summary>
@@ -142,5 +168,6 @@ public sealed class RunningProgram : IAsyncDisposable
             await _process.WaitForExitAsync();
         }
         _process.Dispose();
+        if (SpoolFolder.Length > 0) Directory.Delete(SpoolFolder, recursive: true);
     }
 }
