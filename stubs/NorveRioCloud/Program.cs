@@ -135,7 +135,7 @@ app.MapGet("/files/{token}", (string token) =>
     {
         var job = cloud.Jobs.Values.FirstOrDefault(job => job.FileToken == token);
         if (job is null) return Results.NotFound();
-        return job.ExpiresAt <= DateTimeOffset.UtcNow
+        return (job.UrlExpiresAt ?? job.ExpiresAt) <= DateTimeOffset.UtcNow
             ? Results.StatusCode(StatusCodes.Status410Gone)
             : Results.File(job.Pdf ?? [], "application/pdf");
     }
@@ -287,6 +287,7 @@ app.MapPost("/stub/print_jobs", async (HttpContext context) =>
         Zpl = (string?)body["zpl"],
         TargetHost = (string?)body["targetHost"],
         TargetPort = (int?)body["targetPort"],
+        UrlExpiresAt = body["pdfUrlExpiresInSeconds"] is { } urlLifetime ? DateTimeOffset.UtcNow.AddSeconds((double)urlLifetime) : null,
         Settings = new JsonObject(new[] { "copies", "colorMode", "duplex", "orientation", "paperSize" }
             .Where(name => body[name] is not null)
             .Select(name => KeyValuePair.Create(name, body[name]!.DeepClone())))
@@ -453,6 +454,8 @@ sealed record Job(string JobId, string Kind, string TenantId, string AgentId, st
     public string? Zpl { get; init; }
     public string? TargetHost { get; init; }
     public int? TargetPort { get; init; }
+    /// <summary>When the tester sets it, the PDF link expires then, before the job does.</summary>
+    public DateTimeOffset? UrlExpiresAt { get; init; }
     public JsonObject Settings { get; init; } = [];
     public string? ClaimedBy { get; set; }
     public string? Status { get; set; }

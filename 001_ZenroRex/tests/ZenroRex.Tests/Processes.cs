@@ -93,6 +93,18 @@ public sealed class RunningProgram : IAsyncDisposable
             ["--urls", url], new() { ["TokenLifetimeSeconds"] = tokenLifetimeSeconds.ToString() }, url, "/stub/telemetry");
     }
 
+    /// <summary>The label printer stand-in at a loopback address, keeping labels under LabelFolder.</summary>
+    public static async Task<RunningProgram> StartLabelPrinterAsync(string address, params string[] settings)
+    {
+        var labels = Directory.CreateTempSubdirectory("labels-").FullName;
+        var printer = await StartAsync(Path.Combine(Root, "stubs/LabelPrinter/bin", Configuration, "net10.0/LabelPrinter.dll"),
+            [address, "--out", labels, .. settings], [], $"http://{address}", "/");
+        printer.LabelFolder = labels;
+        return printer;
+    }
+
+    public string LabelFolder { get; private set; } = "";
+
     private static async Task<RunningProgram> StartAsync(string program, string[] arguments,
         Dictionary<string, string> environment, string baseUrl, string readyPath)
     {
@@ -168,6 +180,7 @@ public sealed class RunningProgram : IAsyncDisposable
             await _process.WaitForExitAsync();
         }
         _process.Dispose();
-        if (SpoolFolder.Length > 0) Directory.Delete(SpoolFolder, recursive: true);
+        foreach (var folder in new[] { SpoolFolder, LabelFolder }.Where(folder => folder.Length > 0))
+            Directory.Delete(folder, recursive: true);
     }
 }
