@@ -18,6 +18,17 @@ public sealed class LocalApiTests
     }
 
     [Fact]
+    public async Task TheDashboardIsServedAtTheRoot()
+    {
+        await using var cloud = await RunningProgram.StartCloudAsync();
+        await using var bridge = await RunningProgram.StartBridgeAsync(cloud.BaseUrl);
+
+        var page = await bridge.Http.GetStringAsync("/");
+
+        Assert.Equal(await File.ReadAllTextAsync(Path.Combine(RunningProgram.Root, "001_ZenroRex/src/wwwroot/index.html")), page);
+    }
+
+    [Fact]
     public async Task DefaultPrinterIsSavedAndReadBack()
     {
         await using var cloud = await RunningProgram.StartCloudAsync();

@@ -12,7 +12,7 @@ namespace ZenroRex.Tests;
 public sealed class RunningProgram : IAsyncDisposable
 {
     private static readonly string Configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
-    private static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../.."));
+    public static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../.."));
     private readonly Process _process;
     private readonly StringWriter _output = new();
 
