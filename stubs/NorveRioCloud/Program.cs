@@ -89,7 +89,7 @@ app.MapGet("/tenants/{tenant}/print_jobs/stream", async (string tenant, HttpCont
         return;
     }
     var stream = Channel.CreateUnbounded<(string Event, string Data)>();
-    lock (cloud) cloud.Streams.Add((agent.AgentId, stream));
+    lock (cloud) cloud.Streams.Add((agent.AgentId!, stream));
     try
     {
         context.Response.ContentType = "text/event-stream";
@@ -290,7 +290,7 @@ app.MapPost("/stub/print_jobs", async (HttpContext context) =>
         UrlExpiresAt = body["pdfUrlExpiresInSeconds"] is { } urlLifetime ? DateTimeOffset.UtcNow.AddSeconds((double)urlLifetime) : null,
         Settings = new JsonObject(new[] { "copies", "colorMode", "duplex", "orientation", "paperSize" }
             .Where(name => body[name] is not null)
-            .Select(name => KeyValuePair.Create(name, body[name]!.DeepClone())))
+            .Select(name => KeyValuePair.Create(name, (JsonNode?)body[name]!.DeepClone())))
     };
     lock (cloud) cloud.Jobs[job.JobId] = job;
     cloud.Send(agent.AgentId!, "print_jobs", job.Event(BaseUrl(context)).ToJsonString());
