@@ -62,11 +62,12 @@ internal static class WindowsSpooler
                 !EndPagePrinter(printer.Handle))
                 throw new Win32Exception(Marshal.GetLastPInvokeError());
         }
-        finally
+        catch
         {
-            if (!EndDocPrinter(printer.Handle) && Marshal.GetLastPInvokeError() is var error and not 0)
-                throw new Win32Exception(error);
+            EndDocPrinter(printer.Handle);
+            throw;
         }
+        if (!EndDocPrinter(printer.Handle)) throw new Win32Exception(Marshal.GetLastPInvokeError());
         return job;
     }
 
