@@ -5,6 +5,7 @@
 // with which a tester boards a device, sends jobs, checks and remote connections, and reads back
 // what the bridge reported.
 using System.Buffers.Binary;
+using System.Buffers.Text;
 using System.Collections.Concurrent;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
@@ -63,10 +64,10 @@ app.MapPost("/public/device_token_verifications", async (HttpContext context) =>
     using var key = ECDsa.Create(new ECParameters
     {
         Curve = ECCurve.NamedCurves.nistP256,
-        Q = new ECPoint { X = Base64Url.Decode((string)registration.Jwk["x"]!), Y = Base64Url.Decode((string)registration.Jwk["y"]!) }
+        Q = new ECPoint { X = Base64Url.DecodeFromChars((string)registration.Jwk["x"]!), Y = Base64Url.DecodeFromChars((string)registration.Jwk["y"]!) }
     });
     byte[] signature;
-    try { signature = Base64Url.Decode((string?)body["signature"] ?? ""); }
+    try { signature = Base64Url.DecodeFromChars((string?)body["signature"] ?? ""); }
     catch (FormatException) { return Results.Unauthorized(); }
     if (!key.VerifyData(Encoding.UTF8.GetBytes(challenge), signature, HashAlgorithmName.SHA256)) return Results.Unauthorized();
     return Results.Ok(new { accessToken = cloud.IssueToken(registration), expiresIn = cloud.TokenLifetimeSeconds });
@@ -393,15 +394,15 @@ sealed class Cloud(int tokenLifetimeSeconds)
 
     public string IssueToken(Registration registration)
     {
-        var header = Base64Url.Encode(JsonSerializer.SerializeToUtf8Bytes(new { alg = "HS256", typ = "JWT" }));
-        var payload = Base64Url.Encode(JsonSerializer.SerializeToUtf8Bytes(new
+        var header = Base64Url.EncodeToString(JsonSerializer.SerializeToUtf8Bytes(new { alg = "HS256", typ = "JWT" }));
+        var payload = Base64Url.EncodeToString(JsonSerializer.SerializeToUtf8Bytes(new
         {
             jti = Guid.NewGuid().ToString("N"),
             sub = registration.AgentId,
             sb_tenant = registration.TenantId,
             exp = DateTimeOffset.UtcNow.AddSeconds(TokenLifetimeSeconds).ToUnixTimeSeconds()
         }));
-        return header + "." + payload + "." + Base64Url.Encode(HMACSHA256.HashData(_signingKey, Encoding.ASCII.GetBytes(header + "." + payload)));
+        return header + "." + payload + "." + Base64Url.EncodeToString(HMACSHA256.HashData(_signingKey, Encoding.ASCII.GetBytes(header + "." + payload)));
     }
 
     /// <summary>The boarded registration whose valid token the request carries; null when absent, expired or forged.</summary>
@@ -414,8 +415,8 @@ sealed class Cloud(int tokenLifetimeSeconds)
         try
         {
             var expected = HMACSHA256.HashData(_signingKey, Encoding.ASCII.GetBytes(parts[0] + "." + parts[1]));
-            if (!CryptographicOperations.FixedTimeEquals(expected, Base64Url.Decode(parts[2]))) return null;
-            var claims = JsonNode.Parse(Base64Url.Decode(parts[1]))!;
+            if (!CryptographicOperations.FixedTimeEquals(expected, Base64Url.DecodeFromChars(parts[2]))) return null;
+            var claims = JsonNode.Parse(Base64Url.DecodeFromChars(parts[1]))!;
             if ((long)claims["exp"]! <= DateTimeOffset.UtcNow.ToUnixTimeSeconds()) return null;
             lock (this) return Registrations.Values.FirstOrDefault(registration => registration.AgentId == (string?)claims["sub"]);
         }
@@ -651,16 +652,5 @@ sealed class RemoteConnection(string id, string agentId, string targetUrl, strin
     {
         public TaskCompletionSource<JsonNode> Head { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
         public Channel<byte[]> Body { get; } = Channel.CreateUnbounded<byte[]>();
-    }
-}
-
-static class Base64Url
-{
-    public static string Encode(byte[] value) => Convert.ToBase64String(value).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-
-    public static byte[] Decode(string value)
-    {
-        var padded = value.Replace('-', '+').Replace('_', '/');
-        return Convert.FromBase64String(padded.PadRight((padded.Length + 3) / 4 * 4, '='));
     }
 }

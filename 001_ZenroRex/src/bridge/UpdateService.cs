@@ -40,7 +40,7 @@ public sealed class UpdateService : BackgroundService
     private bool _initialUpdatePending;
     private string? _error;
     private int _printJobs;
-    private (bool Cloud, bool Authentication) _availability = (true, true);
+    private (bool Cloud, bool Authentication) _availability;
 
     public UpdateService(
         IConfiguration config,
@@ -136,8 +136,7 @@ public sealed class UpdateService : BackgroundService
         RecoverAttempt();
         try
         {
-            if (_skipStartupCheck) _startupCheck.TrySetResult();
-            else await CheckAsync(stoppingToken);
+            if (!_skipStartupCheck) await CheckAsync(stoppingToken);
         }
         finally
         {
@@ -231,8 +230,8 @@ public sealed class UpdateService : BackgroundService
         lock (_gate)
         {
             _state = BridgeUpdateState.WaitingForIdle;
+            _idle = new(TaskCreationOptions.RunContinuationsAsynchronously);
             if (_printJobs == 0) _idle.TrySetResult();
-            else if (_idle.Task.IsCompleted) _idle = new(TaskCreationOptions.RunContinuationsAsynchronously);
             idle = _idle.Task;
         }
         RaiseAvailabilityChanged();

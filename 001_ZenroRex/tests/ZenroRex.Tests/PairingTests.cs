@@ -1,3 +1,4 @@
+using System.Buffers.Text;
 using System.Net;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
@@ -110,11 +111,9 @@ public sealed class PairingTests
         public DeviceKeyJwk GetPublicKeyJwk()
         {
             var point = _key.ExportParameters(false).Q;
-            return new("EC", "P-256", Base64Url(point.X!), Base64Url(point.Y!));
+            return new("EC", "P-256", Base64Url.EncodeToString(point.X!), Base64Url.EncodeToString(point.Y!));
         }
 
         public byte[] Sign(byte[] data) => (Forge ? _other : _key).SignData(data, HashAlgorithmName.SHA256);
-
-        private static string Base64Url(byte[] value) => Convert.ToBase64String(value).TrimEnd('=').Replace('+', '-').Replace('/', '_');
     }
 }

@@ -1,3 +1,4 @@
+using System.Buffers.Text;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Json;
@@ -132,7 +133,7 @@ public sealed class DeviceAuthSession : IDisposable
         challengeResponse.EnsureSuccessStatusCode();
         var challenge = (await challengeResponse.Content.ReadFromJsonAsync<ChallengeResponse>(JsonOptions, cancellationToken))?.Challenge
             ?? throw new InvalidOperationException("NorveRio sent no device challenge.");
-        var signature = WindowsDeviceKeyStore.Base64Url(_client.KeyStore.Sign(Encoding.UTF8.GetBytes(challenge)));
+        var signature = Base64Url.EncodeToString(_client.KeyStore.Sign(Encoding.UTF8.GetBytes(challenge)));
         using var tokenResponse = await _client.Http.PostAsJsonAsync(
             $"{baseUrl}/public/device_token_verifications", new { jwk, challenge, signature }, JsonOptions, cancellationToken);
         tokenResponse.EnsureSuccessStatusCode();

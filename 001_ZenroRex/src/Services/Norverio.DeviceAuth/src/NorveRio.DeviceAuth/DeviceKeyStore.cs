@@ -1,5 +1,5 @@
+using System.Buffers.Text;
 using System.Security.Cryptography;
-using System.Text;
 
 namespace NorveRio.DeviceAuth;
 
@@ -40,7 +40,7 @@ public sealed class WindowsDeviceKeyStore : IDeviceKeyStore, IDisposable
     public DeviceKeyJwk GetPublicKeyJwk()
     {
         var parameters = Key().ExportParameters(false);
-        return new DeviceKeyJwk("EC", "P-256", Base64Url(parameters.Q.X!), Base64Url(parameters.Q.Y!));
+        return new DeviceKeyJwk("EC", "P-256", Base64Url.EncodeToString(parameters.Q.X!), Base64Url.EncodeToString(parameters.Q.Y!));
     }
 
     public byte[] Sign(byte[] data) => Key().SignData(data, HashAlgorithmName.SHA256);
@@ -67,11 +67,6 @@ public sealed class WindowsDeviceKeyStore : IDeviceKeyStore, IDisposable
             return _key = key;
         }
     }
-
-    internal static string Base64Url(byte[] value)
-        => Convert.ToBase64String(value).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-
-    internal static string Base64Url(string value) => Base64Url(Encoding.UTF8.GetBytes(value));
 
     public void Dispose()
     {
