@@ -9,29 +9,32 @@ public sealed partial class ClientTelemetryReporter {
     private static readonly TimeSpan HeartbeatInterval = TimeSpan.FromMinutes(5);
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken) {
-        queue.RecoverInterruptedTraces(queue.Version);
-        var unsent = new List<object>();
-        var nextHeartbeat = DateTimeOffset.UtcNow;
-        while (!stoppingToken.IsCancellationRequested) {
-            if (DateTimeOffset.UtcNow >= nextHeartbeat) {
-                using (var heartbeat = queue.StartTrace("bridge.heartbeat")) {
-                    AddResourceAttributes(heartbeat, logger);
+        try {
+            queue.RecoverInterruptedTraces(queue.Version);
+            var unsent = new List<object>();
+            var nextHeartbeat = DateTimeOffset.UtcNow;
+            while (!stoppingToken.IsCancellationRequested) {
+                if (DateTimeOffset.UtcNow >= nextHeartbeat) {
+                    using (var heartbeat = queue.StartTrace("bridge.heartbeat")) {
+                        AddResourceAttributes(heartbeat, logger);
+                    }
+                    nextHeartbeat = DateTimeOffset.UtcNow + HeartbeatInterval;
                 }
-                nextHeartbeat = DateTimeOffset.UtcNow + HeartbeatInterval;
+                await WaitForTelemetryAsync(queue.Reader, FlushInterval, stoppingToken);
+                while (queue.Reader.TryRead(out var item)) {
+                    // The queue drops its oldest items when full; what waits here is bounded the same way.
+                    if (unsent.Count >= MaximumUnsentItems) unsent.RemoveAt(0);
+                    unsent.Add(item);
+                }
+                try {
+                    if (auth.GetValidAccessToken() is not var (accessToken, _, _)) continue;
+                    if (await SendTelemetryAsync(accessToken, unsent, stoppingToken)) unsent.Clear();
+                    await SendInstallerLogsAsync(accessToken, stoppingToken);
+                } catch (Exception error) when (!stoppingToken.IsCancellationRequested) {
+                    logger.LogWarning(error, "Sending bridge telemetry failed; it is kept for the next attempt");
+                }
             }
-            await WaitForTelemetryAsync(queue.Reader, FlushInterval, stoppingToken);
-            while (queue.Reader.TryRead(out var item)) {
-                // The queue drops its oldest items when full; what waits here is bounded the same way.
-                if (unsent.Count >= MaximumUnsentItems) unsent.RemoveAt(0);
-                unsent.Add(item);
-            }
-            try {
-                if (auth.GetValidAccessToken() is not var (accessToken, _, _)) continue;
-                if (await SendTelemetryAsync(accessToken, unsent, stoppingToken)) unsent.Clear();
-                await SendInstallerLogsAsync(accessToken, stoppingToken);
-            } catch (Exception error) when (!stoppingToken.IsCancellationRequested) {
-                logger.LogWarning(error, "Sending bridge telemetry failed; it is kept for the next attempt");
-            }
+        } catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested) {
         }
     }
 

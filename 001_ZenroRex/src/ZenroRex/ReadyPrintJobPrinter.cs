@@ -36,25 +36,29 @@ public sealed class ReadyPrintJobPrinter(
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
-        await updates.WaitForStartupCheckAsync(stoppingToken);
-        var baseUrl = config["NorverioBaseUrl"]?.TrimEnd('/')
-            ?? throw new InvalidOperationException("NorverioBaseUrl is not configured.");
-        var delay = ReconcileInterval;
-        while (!stoppingToken.IsCancellationRequested)
+        try
         {
-            await _recoveryRequested.WaitAsync(delay, stoppingToken);
-            delay = ReconcileInterval;
-            if (!updates.CanUseCloud || auth.GetValidAccessToken() is not { } session) continue;
-            try
+            await updates.WaitForStartupCheckAsync(stoppingToken);
+            var baseUrl = config["NorverioBaseUrl"]?.TrimEnd('/')
+                ?? throw new InvalidOperationException("NorverioBaseUrl is not configured.");
+            var delay = ReconcileInterval;
+            while (!stoppingToken.IsCancellationRequested)
             {
-                await ReconcileAsync(baseUrl, session, stoppingToken);
-            }
-            catch (Exception exception) when (!stoppingToken.IsCancellationRequested)
-            {
-                logger.LogWarning(exception, "Ready print job reconciliation failed; retrying in {RetryDelay}", RetryDelay);
-                delay = RetryDelay;
+                await _recoveryRequested.WaitAsync(delay, stoppingToken);
+                delay = ReconcileInterval;
+                if (!updates.CanUseCloud || auth.GetValidAccessToken() is not { } session) continue;
+                try
+                {
+                    await ReconcileAsync(baseUrl, session, stoppingToken);
+                }
+                catch (Exception exception) when (!stoppingToken.IsCancellationRequested)
+                {
+                    logger.LogWarning(exception, "Ready print job reconciliation failed; retrying in {RetryDelay}", RetryDelay);
+                    delay = RetryDelay;
+                }
             }
         }
+        catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested) { }
     }
 
     private async Task ReconcileAsync(string baseUrl,

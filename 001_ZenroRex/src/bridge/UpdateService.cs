@@ -142,12 +142,16 @@ public sealed class UpdateService : BackgroundService
         {
             _startupCheck.TrySetResult();
         }
-        while (!stoppingToken.IsCancellationRequested)
+        try
         {
-            lock (_gate) _nextCheck = DateTimeOffset.UtcNow + CheckInterval;
-            await _checkRequested.WaitAsync(CheckInterval, stoppingToken);
-            await CheckAsync(stoppingToken);
+            while (!stoppingToken.IsCancellationRequested)
+            {
+                lock (_gate) _nextCheck = DateTimeOffset.UtcNow + CheckInterval;
+                await _checkRequested.WaitAsync(CheckInterval, stoppingToken);
+                await CheckAsync(stoppingToken);
+            }
         }
+        catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested) { }
     }
 
     private async Task CheckAsync(CancellationToken stoppingToken)

@@ -13,6 +13,9 @@ public sealed class RunningProgram : IAsyncDisposable
 {
     private static readonly string Configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
     public static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../.."));
+    /// <summary>The bridge's one data folder on this machine.</summary>
+    public static readonly string DataDirectory = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "NorveRio", "OnPremBridge");
     private readonly Process _process;
     private readonly StringWriter _output = new();
 
@@ -32,8 +35,6 @@ public sealed class RunningProgram : IAsyncDisposable
     /// <summary>The spooler stand-in's folder: its printers file and, under out/, what was printed.</summary>
     public string SpoolFolder { get; private set; } = "";
 
-    public int ProcessId => _process.Id;
-
     public HttpClient Http { get; }
 
     public string Output
@@ -48,11 +49,7 @@ public sealed class RunningProgram : IAsyncDisposable
     public static async Task<RunningProgram> StartBridgeAsync(string cloudUrl, bool freshData = true,
         string[]? arguments = null, string[]? printers = null)
     {
-        if (freshData)
-        {
-            var data = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "NorveRio", "OnPremBridge");
-            if (Directory.Exists(data)) Directory.Delete(data, recursive: true);
-        }
+        if (freshData && Directory.Exists(DataDirectory)) Directory.Delete(DataDirectory, recursive: true);
         var port = FreePort();
         var spool = Directory.CreateTempSubdirectory("winspool-").FullName;
         File.WriteAllLines(Path.Combine(spool, "printers"), printers ?? ["Front desk", "Warehouse"]);
@@ -162,6 +159,17 @@ public sealed class RunningProgram : IAsyncDisposable
         var agent = (await boarded.Content.ReadFromJsonAsync<JsonNode>())!;
         await WaitUntilAsync(async () => (string?)(await GetJsonAsync("/api/pairing"))["status"] == "Boarded", "not boarded");
         return agent;
+    }
+
+    /// <summary>Sends the program a signal, as `kill` does.</summary>
+    public void Signal(string signal) => Process.Start("kill", ["-" + signal, _process.Id.ToString()])!.WaitForExit();
+
+    /// <summary>Waits for the program to end, and returns its exit code.</summary>
+    public async Task<int> ExitCodeAsync()
+    {
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        await _process.WaitForExitAsync(timeout.Token);
+        return _process.ExitCode;
     }
 
     private static int FreePort()

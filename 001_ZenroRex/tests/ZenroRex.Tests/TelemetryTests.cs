@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Text.Json.Nodes;
 using ZenroRex.Services;
 using Xunit;
@@ -8,9 +7,6 @@ namespace ZenroRex.Tests;
 /// <summary>ClientTelemetryReporter sending to the cloud stand-in from a paired bridge.</summary>
 public sealed class TelemetryTests
 {
-    private static readonly string DataDirectory = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "NorveRio", "OnPremBridge");
-
     private static async Task<bool> ArrivedAsync(RunningProgram cloud, string kind, Func<JsonNode, bool> match)
         => (await cloud.GetJsonAsync("/stub/telemetry"))[kind]!.AsArray().Any(item => match(item!));
 
@@ -37,7 +33,7 @@ public sealed class TelemetryTests
         await using var cloud = await RunningProgram.StartCloudAsync();
         await using (var first = await RunningProgram.StartBridgeAsync(cloud.BaseUrl))
             await first.PairAsync(cloud);
-        var paths = new BridgePaths(DataDirectory);
+        var paths = new BridgePaths(RunningProgram.DataDirectory);
         new ClientTelemetryQueue(paths).StartTrace("test.interrupted", durable: true);
         var log = Path.Combine(paths.UpdateDirectory, "installer-test.log");
         File.WriteAllLines(log, Enumerable.Range(1, 9).Select(line => $"MSI line {line}").Append("PROPERTY password=hunter2"));
@@ -66,16 +62,16 @@ public sealed class TelemetryTests
         await using var bridge = await RunningProgram.StartBridgeAsync(cloud.BaseUrl, freshData: false);
         await bridge.WaitUntilAsync(async () => (string?)(await bridge.GetJsonAsync("/api/pairing"))["status"] == "Boarded", "not boarded");
 
-        Signal(cloud, "STOP");
+        cloud.Signal("STOP");
         try
         {
-            using (var trace = new ClientTelemetryQueue(new BridgePaths(DataDirectory)).StartTrace("test.while_down", durable: true)) { }
+            using (var trace = new ClientTelemetryQueue(new BridgePaths(RunningProgram.DataDirectory)).StartTrace("test.while_down", durable: true)) { }
             await Task.Delay(TimeSpan.FromSeconds(12));
             Assert.True(Kept("test.while_down"));
         }
         finally
         {
-            Signal(cloud, "CONT");
+            cloud.Signal("CONT");
         }
 
         await cloud.WaitUntilAsync(() => ArrivedAsync(cloud, "traces", trace => (string?)trace["name"] == "test.while_down"),
@@ -84,9 +80,6 @@ public sealed class TelemetryTests
     }
 
     private static bool Kept(string traceName)
-        => Directory.GetFiles(Path.Combine(DataDirectory, "telemetry"), "*.json")
+        => Directory.GetFiles(Path.Combine(RunningProgram.DataDirectory, "telemetry"), "*.json")
             .Any(path => File.ReadAllText(path).Contains($"\"Name\":\"{traceName}\""));
-
-    private static void Signal(RunningProgram program, string signal)
-        => Process.Start("kill", ["-" + signal, program.ProcessId.ToString()])!.WaitForExit();
 }

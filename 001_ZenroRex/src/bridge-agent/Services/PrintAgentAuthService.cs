@@ -41,6 +41,7 @@ public class PrintAgentAuthService : BackgroundService
     private string? _printerReportError;
     private DateTimeOffset _lastUnchangedPrinterTraceAt;
     private CancellationTokenSource _cloudSessionCancellation = new();
+    private int _disposed;
 
     public PrintAgentAuthService(
         IDeviceKeyStore keyStore,
@@ -560,6 +561,7 @@ public class PrintAgentAuthService : BackgroundService
 
     public override void Dispose()
     {
+        if (Interlocked.Exchange(ref _disposed, 1) != 0) { return; }
         _updates.AvailabilityChanged -= OnUpdateAvailabilityChanged;
         _session.SessionChanged -= OnSessionChanged;
         _session.Authenticated -= OnAuthenticated;
