@@ -20,10 +20,20 @@ public sealed class CloudJobTests
     private static async Task<Site> PairedAsync()
     {
         var cloud = await RunningProgram.StartCloudAsync();
-        var bridge = await RunningProgram.StartBridgeAsync(cloud.BaseUrl, printers: ["Front desk", "Warehouse", "Label\t127.0.0.2"]);
-        await bridge.PairAsync(cloud);
-        await bridge.WaitUntilAsync(async () => (bool)(await bridge.GetJsonAsync("/api/connection"))["connected"]!, "not connected");
-        return new Site(cloud, bridge);
+        RunningProgram? bridge = null;
+        try
+        {
+            bridge = await RunningProgram.StartBridgeAsync(cloud.BaseUrl, printers: ["Front desk", "Warehouse", "Label\t127.0.0.2"]);
+            await bridge.PairAsync(cloud);
+            await bridge.WaitUntilAsync(async () => (bool)(await bridge.GetJsonAsync("/api/connection"))["connected"]!, "not connected");
+            return new Site(cloud, bridge);
+        }
+        catch
+        {
+            if (bridge is not null) await bridge.DisposeAsync();
+            await cloud.DisposeAsync();
+            throw;
+        }
     }
 
     private static async Task<string> SendAsync(RunningProgram cloud, string route, object body)
@@ -82,7 +92,8 @@ public sealed class CloudJobTests
     {
         await using var site = await PairedAsync();
         var (cloud, bridge) = site;
-        await using var labelPrinter = await RunningProgram.StartLabelPrinterAsync("127.0.0.2", "paper_out=1", "rfid.enable=on");
+        await using var labelPrinter = await RunningProgram.StartLabelPrinterAsync("127.0.0.2", "paper_out=1", "rfid.enable=on",
+            "model=ZT411-300dpi", "dots_per_mm=12", "ezpl.print_width=1248", "zpl.label_length=1824");
 
         var identified = await SendAsync(cloud, "/stub/network_printer_checks",
             new { host = "127.0.0.2", port = 9100, printerName = "Label", identify = true });
@@ -98,7 +109,7 @@ public sealed class CloudJobTests
         Assert.True((bool)result["status"]!["paperOut"]!);
         Assert.False((bool)result["status"]!["headOpen"]!);
         var capabilities = result["capabilities"]!;
-        Assert.Equal(("ZD421-203dpi", "V93.21.26Z", 203, 104, 152, true),
+        Assert.Equal(("ZT411-300dpi", "V93.21.26Z", 300, 104, 152, true),
             ((string?)capabilities["model"], (string?)capabilities["firmware"], (int)capabilities["dpi"]!,
                 (int)capabilities["printWidthMm"]!, (int)capabilities["labelLengthMm"]!, (bool)capabilities["rfid"]!));
         Assert.False((bool)missing["reachable"]!);

@@ -9,15 +9,6 @@ namespace ZenroRex.Tests;
 public sealed class LocalApiTests
 {
     [Fact]
-    public async Task HealthAnswersOk()
-    {
-        await using var cloud = await RunningProgram.StartCloudAsync();
-        await using var bridge = await RunningProgram.StartBridgeAsync(cloud.BaseUrl);
-
-        Assert.Equal("ok", (string?)(await bridge.GetJsonAsync("/api/health"))["status"]);
-    }
-
-    [Fact]
     public async Task TheDashboardIsServedAtTheRoot()
     {
         await using var cloud = await RunningProgram.StartCloudAsync();

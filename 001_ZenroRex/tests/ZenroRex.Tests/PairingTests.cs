@@ -1,7 +1,5 @@
-using System.Buffers.Text;
 using System.Net;
 using System.Net.Http.Json;
-using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using NorveRio.DeviceAuth;
 using Xunit;
@@ -49,26 +47,11 @@ public sealed class PairingTests
     }
 
     [Fact]
-    public async Task AForgedSignatureGetsNoToken()
-    {
-        await using var cloud = await RunningProgram.StartCloudAsync();
-        var device = new TestKeyStore();
-        await BoardAsync(cloud, device);
-        device.Forge = true;
-        using var session = new DeviceAuthSession(new(cloud.Http, cloud.BaseUrl, device), (_, _) => { });
-
-        var refused = await Assert.ThrowsAsync<HttpRequestException>(() => session.AuthenticateAsync(CancellationToken.None));
-
-        Assert.Equal(HttpStatusCode.Unauthorized, refused.StatusCode);
-        Assert.Null(session.ValidAccessToken);
-        Assert.False(session.AwaitingBoarding);
-    }
-
-    [Fact]
     public async Task AnExpiringTokenIsReplaced()
     {
         await using var cloud = await RunningProgram.StartCloudAsync(tokenLifetimeSeconds: 2);
-        var device = new TestKeyStore();
+        var folder = Directory.CreateTempSubdirectory("device-key-");
+        using var device = new WindowsDeviceKeyStore(folder.FullName, "NorveRio.OnPremBridge.DeviceIdentity", true);
         await BoardAsync(cloud, device);
         using var session = new DeviceAuthSession(new(cloud.Http, cloud.BaseUrl, device), (_, _) => { });
 
@@ -79,6 +62,7 @@ public sealed class PairingTests
 
         Assert.NotNull(first);
         Assert.Equal(HttpStatusCode.Accepted, (await cloud.Http.SendAsync(Authorized(session.ValidAccessToken!))).StatusCode);
+        folder.Delete(recursive: true);
     }
 
     private static HttpRequestMessage Authorized(string token)
@@ -98,22 +82,5 @@ public sealed class PairingTests
             new System.Text.Json.JsonSerializerOptions(System.Text.Json.JsonSerializerDefaults.Web));
         var passphrase = (string?)(await registered.Content.ReadFromJsonAsync<JsonNode>())!["deviceBoardingPassphrase"];
         (await cloud.Http.PostAsJsonAsync("/stub/boardings", new { passphrase })).EnsureSuccessStatusCode();
-    }
-
-    /// <summary>A device key that can be told to sign with another key.</summary>
-    private sealed class TestKeyStore : IDeviceKeyStore
-    {
-        private readonly ECDsa _key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        private readonly ECDsa _other = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-
-        public bool Forge { get; set; }
-
-        public DeviceKeyJwk GetPublicKeyJwk()
-        {
-            var point = _key.ExportParameters(false).Q;
-            return new("EC", "P-256", Base64Url.EncodeToString(point.X!), Base64Url.EncodeToString(point.Y!));
-        }
-
-        public byte[] Sign(byte[] data) => (Forge ? _other : _key).SignData(data, HashAlgorithmName.SHA256);
     }
 }

@@ -62,11 +62,14 @@ public sealed class TelemetryTests
         await using var bridge = await RunningProgram.StartBridgeAsync(cloud.BaseUrl, freshData: false);
         await bridge.WaitUntilAsync(async () => (string?)(await bridge.GetJsonAsync("/api/pairing"))["status"] == "Boarded", "not boarded");
 
+        const string failedSend = "Sending bridge telemetry failed";
         cloud.Signal("STOP");
         try
         {
+            var failures = bridge.Output.Split(failedSend).Length;
             using (var trace = new ClientTelemetryQueue(new BridgePaths(RunningProgram.DataDirectory)).StartTrace("test.while_down", durable: true)) { }
-            await Task.Delay(TimeSpan.FromSeconds(12));
+            await bridge.WaitUntilAsync(() => Task.FromResult(bridge.Output.Split(failedSend).Length > failures),
+                "the bridge did not try to send while the cloud was down", seconds: 60);
             Assert.True(Kept("test.while_down"));
         }
         finally

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Text.Json.Nodes;
 using Xunit;
 
 namespace ZenroRex.Tests;
@@ -13,6 +14,15 @@ public sealed class UpdateTests
         return await RunningProgram.StartBridgeAsync(cloud.BaseUrl, arguments: []);
     }
 
+    /// <summary>The update status once the startup check has finished.</summary>
+    private static async Task<JsonNode> CheckedStatusAsync(RunningProgram bridge)
+    {
+        JsonNode? status = null;
+        await bridge.WaitUntilAsync(async () => (string?)(status = await bridge.GetJsonAsync("/api/updates/status"))["state"] != "Checking",
+            "the update check did not finish");
+        return status!;
+    }
+
     [Fact]
     public async Task ACurrentBridgeIsUpToDateAndMayUseTheCloud()
     {
@@ -20,7 +30,7 @@ public sealed class UpdateTests
         await using var bridge = await StartWithReleaseAsync(cloud,
             new { version = "1.0.0", minimumSupportedVersion = "0.9.0", msiBase64 = "AAAA" });
 
-        var status = await bridge.GetJsonAsync("/api/updates/status");
+        var status = await CheckedStatusAsync(bridge);
 
         Assert.Equal("UpToDate", (string?)status["state"]);
         Assert.Equal("1.0.0", (string?)status["latestVersion"]);
@@ -34,7 +44,7 @@ public sealed class UpdateTests
         await using var bridge = await StartWithReleaseAsync(cloud,
             new { version = "9.0.0", minimumSupportedVersion = "9.0.0", msiBase64 = "AAAA" });
 
-        var status = await bridge.GetJsonAsync("/api/updates/status");
+        var status = await CheckedStatusAsync(bridge);
         var print = await bridge.SendAsync(HttpMethod.Post, "/api/print-jobs",
             new { printer = "Front desk", file = new { mime = "application/pdf", data = "JVBERi0=" } });
 
