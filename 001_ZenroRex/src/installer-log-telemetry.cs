@@ -93,7 +93,7 @@ public sealed class InstallerLogTelemetry
                     cursor = cursor with { Ready = true };
                     Save(cursor);
                 }
-                return ReadBatch(cursor);
+                if (ReadBatch(cursor) is { } batch) return batch;
             }
             return null;
         }

@@ -6,7 +6,9 @@
  * WINSPOOL_STUB_DIR names a folder. Its file `printers` lists the printers, one a line: the
  * name, then optionally a tab and the printer's network address. Each printed document lands
  * under `out/` there: a BMP file a page (each copy), or the raw bytes of a RAW document. A
- * printer-change notification is signalled when `printers` changes. Papers: Letter and A4.
+ * printer-change notification is signalled when `printers` changes. Papers: Letter and A4. Each
+ * sheet has an unprintable margin of MARGIN a side: a device context's origin is the printable
+ * area's corner, drawing is clipped to that area, and a page's BMP shows the whole sheet.
  * Windows' types keep their Windows sizes: WCHAR 16 bits, LONG and DWORD 32 bits, handles pointers.
  * The last error is set in errno, where .NET reads it on Linux.
  */
@@ -43,6 +45,7 @@ typedef int32_t BOOL;
 #define DM_OUT_BUFFER 2
 #define DC_PAPERS 2
 #define DPI 72
+#define MARGIN 12 /* device units (1/6 inch) a side, as many office printers have */
 #define MAX_NAME 256
 
 typedef struct {
@@ -482,10 +485,13 @@ int GetDeviceCaps(void *dc, int index) {
     HANDLE_DATA *h = dc;
     if (!h || h->kind != 2) return 0;
     switch (index) {
-    case 8: case 110: return h->width;    /* HORZRES, PHYSICALWIDTH */
-    case 10: case 111: return h->height;  /* VERTRES, PHYSICALHEIGHT */
-    case 88: case 90: return DPI;         /* LOGPIXELSX, LOGPIXELSY */
-    default: return 0;                    /* PHYSICALOFFSETX/Y and the rest */
+    case 8: return h->width - 2 * MARGIN;   /* HORZRES */
+    case 10: return h->height - 2 * MARGIN; /* VERTRES */
+    case 110: return h->width;              /* PHYSICALWIDTH */
+    case 111: return h->height;             /* PHYSICALHEIGHT */
+    case 112: case 113: return MARGIN;      /* PHYSICALOFFSETX, PHYSICALOFFSETY */
+    case 88: case 90: return DPI;           /* LOGPIXELSX, LOGPIXELSY */
+    default: return 0;
     }
 }
 
@@ -519,14 +525,14 @@ int StretchDIBits(void *dc, int x, int y, int width, int height, int source_x, i
     int bytes = info->biBitCount / 8, bitmap_height = info->biHeight < 0 ? -info->biHeight : info->biHeight;
     int stride = ((info->biWidth * bytes) + 3) & ~3;
     for (int row = 0; row < height; row++) {
-        int target_y = y + row;
-        if (target_y < 0 || target_y >= h->height) continue;
+        int target_y = MARGIN + y + row;
+        if (target_y < MARGIN || target_y >= h->height - MARGIN) continue;
         int sy = source_y + (int)((long long)row * source_height / height);
         if (info->biHeight > 0) sy = bitmap_height - 1 - sy;
         const unsigned char *line = (const unsigned char *)bits + (size_t)sy * stride;
         for (int column = 0; column < width; column++) {
-            int target_x = x + column;
-            if (target_x < 0 || target_x >= h->width) continue;
+            int target_x = MARGIN + x + column;
+            if (target_x < MARGIN || target_x >= h->width - MARGIN) continue;
             const unsigned char *pixel = line + (size_t)(source_x + (int)((long long)column * source_width / width)) * bytes;
             unsigned char *out = h->canvas + ((size_t)target_y * h->width + target_x) * 3;
             out[0] = pixel[0]; out[1] = pixel[1]; out[2] = pixel[2]; /* BGR */

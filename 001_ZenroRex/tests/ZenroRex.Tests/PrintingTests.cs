@@ -20,6 +20,22 @@ public sealed class PrintingTests
         return (BinaryPrimitives.ReadInt32LittleEndian(header), BinaryPrimitives.ReadInt32LittleEndian(header[4..]));
     }
 
+    /// <summary>The white space left of, above, right of and below the test page's blue block on a printed sheet.</summary>
+    private static (int Left, int Top, int Right, int Bottom) SpaceAroundBlue(string path)
+    {
+        var bitmap = File.ReadAllBytes(path);
+        var (width, height) = BitmapSize(path);
+        var (left, top, right, bottom) = (width, height, 0, 0);
+        for (var y = 0; y < height; y++)
+            for (var x = 0; x < width; x++)
+            {
+                var pixel = 54 + (height - 1 - y) * ((width * 3 + 3) & ~3) + x * 3; // bottom-up rows of BGR
+                if (bitmap[pixel] < 200 || bitmap[pixel + 2] > 60) continue;
+                (left, top, right, bottom) = (Math.Min(left, x), Math.Min(top, y), Math.Max(right, x), Math.Max(bottom, y));
+            }
+        return (left, top, width - 1 - right, height - 1 - bottom);
+    }
+
     [Fact]
     public async Task TheSpoolersPrintersAreListed()
     {
@@ -44,6 +60,9 @@ public sealed class PrintingTests
         var printed = bridge.Printed();
         Assert.Equal(["copy1-page1", "copy1-page2", "copy2-page1", "copy2-page2"], printed.Select(name => name[^15..^4]));
         Assert.Equal((842, 595), BitmapSize(Path.Combine(bridge.SpoolFolder, "out", printed[0])));
+        // The stand-in's sheets have unprintable margins: the page is still centred on the whole sheet.
+        var space = SpaceAroundBlue(Path.Combine(bridge.SpoolFolder, "out", printed[0]));
+        Assert.Equal((space.Left, space.Top), (space.Right, space.Bottom));
     }
 
     [Fact]

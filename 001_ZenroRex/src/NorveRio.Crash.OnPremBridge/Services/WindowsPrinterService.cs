@@ -23,6 +23,6 @@ internal readonly record struct PrintRectangle(int X, int Y, int Width, int Heig
                 "Windows returned invalid printer page geometry.");
         }
 
-        return new PrintRectangle(0, 0, physicalWidth, physicalHeight);
+        return new PrintRectangle(-offsetX, -offsetY, physicalWidth, physicalHeight);
     }
 }

@@ -92,7 +92,7 @@ public sealed class BridgeTrace : IDisposable
         {
             if (_finished || _abandonedForRestart) return;
             _finished = true;
-            if (_discarded) return;
+            if (_discarded) { if (_durable) _queue.Acknowledge(_trace); return; }
             _trace = _trace with { EndedAt = DateTimeOffset.UtcNow };
             if (_durable) _queue.Persist(_trace);
             else _queue.Add(_trace);

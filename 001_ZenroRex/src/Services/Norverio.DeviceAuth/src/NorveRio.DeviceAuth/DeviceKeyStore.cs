@@ -1,5 +1,7 @@
 using System.Buffers.Text;
+using System.Security.AccessControl;
 using System.Security.Cryptography;
+using System.Security.Principal;
 
 namespace NorveRio.DeviceAuth;
 
@@ -59,13 +61,26 @@ public sealed class WindowsDeviceKeyStore : IDeviceKeyStore, IDisposable
             {
                 key.GenerateKey(ECCurve.NamedCurves.nistP256);
                 var temporaryPath = _path + ".tmp";
-                File.WriteAllBytes(temporaryPath, key.ExportPkcs8PrivateKey());
+                File.WriteAllBytes(temporaryPath, []);
                 if (!OperatingSystem.IsWindows())
                     File.SetUnixFileMode(temporaryPath, UnixFileMode.UserRead | UnixFileMode.UserWrite);
+                else
+                    new FileInfo(temporaryPath).SetAccessControl(OwnerOnly());
+                File.WriteAllBytes(temporaryPath, key.ExportPkcs8PrivateKey());
                 File.Move(temporaryPath, _path, overwrite: false);
             }
             return _key = key;
         }
+    }
+
+    /// <summary>Full control for this account (the service's) alone, inheriting nothing from the folder.</summary>
+    [System.Runtime.Versioning.SupportedOSPlatform("windows")]
+    private static FileSecurity OwnerOnly()
+    {
+        var security = new FileSecurity();
+        security.SetAccessRuleProtection(isProtected: true, preserveInheritance: false);
+        security.AddAccessRule(new FileSystemAccessRule(WindowsIdentity.GetCurrent().User!, FileSystemRights.FullControl, AccessControlType.Allow));
+        return security;
     }
 
     public void Dispose()
