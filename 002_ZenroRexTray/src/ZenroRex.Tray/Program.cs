@@ -16,6 +16,7 @@ namespace ZenroRex.Tray;
 internal static class Program
 {
     private static readonly TimeSpan PollInterval = TimeSpan.FromSeconds(5);
+    private static readonly Dictionary<TrayState, Icon> Icons = [];
 
     [STAThread]
     private static void Main(string[] args)
@@ -90,9 +91,13 @@ internal static class Program
         return key?.GetValue("DashboardPort") is int port && port is > 0 and <= 65535 ? port : null;
     }
 
-    /// <summary>A filled circle: red when the bridge is down or failed, green when connected, amber between.</summary>
+    /// <summary>
+    /// A filled circle: red when the bridge is down or failed, green when connected, amber between. Made once
+    /// a state and kept for the program's life, so that no icon handle is made again when a state returns.
+    /// </summary>
     private static Icon StateIcon(TrayState state)
     {
+        if (Icons.TryGetValue(state, out var made)) return made;
         var colour = state switch
         {
             TrayState.ServiceDown or TrayState.UpdateFailed => Color.Firebrick,
@@ -107,6 +112,6 @@ internal static class Program
             graphics.Clear(Color.Transparent);
             graphics.FillEllipse(brush, 1, 1, 14, 14);
         }
-        return Icon.FromHandle(bitmap.GetHicon());
+        return Icons[state] = Icon.FromHandle(bitmap.GetHicon());
     }
 }
