@@ -1,6 +1,3 @@
-using System.Text.Json.Nodes;
-using System.Text.Json.Serialization;
-
 namespace ZenroRex.Models;
 
 public enum PrintJobStatus

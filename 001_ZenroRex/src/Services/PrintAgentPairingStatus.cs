@@ -1,6 +1,3 @@
-using System.Security.Cryptography;
-using System.Text.Encodings.Web;
-
 namespace ZenroRex.Services;
 
 public enum PrintAgentPairingStatus

@@ -1,7 +1,3 @@
-using Microsoft.Win32;
-using ZenroRex.Models;
-using static ZenroRex.Services.WindowsSpooler;
-
 namespace ZenroRex.Services;
 
 /// <summary>A rectangle on a native GDI printer page.</summary>
