@@ -89,7 +89,7 @@ try
     {
         // Development uses a configurable port. Production selects its port
         // at startup — see SelectProductionPort.
-        dashboardPort = builder.Configuration.GetValue<int?>("DevelopmentDashboardPort") ?? 5250;
+        dashboardPort = builder.Configuration.GetValue<int?>("DevelopmentDashboardPort") ?? DashboardEndpoint.DevelopmentPort;
     }
     else
     {

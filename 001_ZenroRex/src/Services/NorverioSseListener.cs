@@ -317,7 +317,7 @@ public class NorverioSseListener : BackgroundService
                 _localBaseUrl + "/api/print-jobs");
             request.Content = content;
             request.Headers.TryAddWithoutValidation("traceparent", deliveryTrace.Traceparent);
-            request.Headers.Add("X-NorveRio-Local-Request", "1");
+            request.Headers.Add(LocalApiBoundary.MutationHeader, "1");
             request.Headers.Add("X-NorveRio-Print-Agent", ownPrintAgentId);
             using var response = await LocalHttpClient.SendAsync(
                 request,
