@@ -144,7 +144,7 @@ public sealed class InstallerLogTelemetry
             using var stream = new BufferedStream(shared, 8192);
             long offset = cursor.Offset;
             int lineNumber = cursor.Line;
-            var capacity = new List<ClientTelemetryLogLine>();
+            var lines = new List<ClientTelemetryLogLine>();
             while (true)
             {
                 var lineStart = offset;
@@ -158,17 +158,17 @@ public sealed class InstallerLogTelemetry
                 int partStart = lineNumber == cursor.Line ? cursor.Part : 0;
                 for (int part = partStart; part < parts.Count; part++)
                 {
-                    capacity.Add(new ClientTelemetryLogLine(lineNumber, part, parts.Count, parts[part]));
-                    if (capacity.Count == MaxEntriesPerBatch)
+                    lines.Add(new ClientTelemetryLogLine(lineNumber, part, parts.Count, parts[part]));
+                    if (lines.Count == MaxEntriesPerBatch)
                     {
                         bool midLine = part + 1 < parts.Count;
-                        return Build(cursor, capacity, midLine ? lineStart : nextOffset, midLine ? lineNumber : lineNumber + 1, midLine ? part + 1 : 0, false);
+                        return Build(cursor, lines, midLine ? lineStart : nextOffset, midLine ? lineNumber : lineNumber + 1, midLine ? part + 1 : 0, false);
                     }
                 }
                 offset = nextOffset;
                 lineNumber++;
             }
-            if (capacity.Count == 0)
+            if (lines.Count == 0)
             {
                 if (cursor.Line == 0)
                 {
@@ -177,7 +177,7 @@ public sealed class InstallerLogTelemetry
                 File.Delete(CursorPath(cursor.Id));
                 return null;
             }
-            return Build(cursor, capacity, offset, lineNumber, 0, true);
+            return Build(cursor, lines, offset, lineNumber, 0, true);
         }
         catch (Exception ex)
         {

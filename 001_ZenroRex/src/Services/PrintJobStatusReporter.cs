@@ -149,7 +149,7 @@ public sealed class PrintJobStatusReporter : BackgroundService
             parentTraceparent: report.ParentTraceparent);
         var baseUrl = _config["NorverioBaseUrl"]?.TrimEnd('/');
         if (baseUrl == null ||
-            _authService.GetValidAccessToken() is not (var accessToken, var tenantSlug, _))
+            _authService.GetValidAccessToken() is not (var accessToken, var tenantId, _))
         {
             trace.Discard();
             return false;
@@ -159,7 +159,7 @@ public sealed class PrintJobStatusReporter : BackgroundService
         {
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken);
             timeout.CancelAfter(RequestTimeout);
-            using var request = new HttpRequestMessage(HttpMethod.Patch, $"{baseUrl}/tenants/{tenantSlug}/print_jobs/{jobId}/status")
+            using var request = new HttpRequestMessage(HttpMethod.Patch, $"{baseUrl}/tenants/{tenantId}/print_jobs/{jobId}/status")
             {
                 Content = JsonContent.Create(new { status = report.Status.ToString().ToUpperInvariant(), error_message = report.Error })
             };
