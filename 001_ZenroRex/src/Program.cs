@@ -27,8 +27,8 @@ if (!ownsInstance)
 }
 
 var bridgePaths = new BridgePaths();
-var productVersion = (System.Reflection.Assembly.GetEntryAssembly()?
-        .GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()
+var productVersion = (Assembly.GetEntryAssembly()?
+        .GetCustomAttribute<AssemblyInformationalVersionAttribute>()
         ?.InformationalVersion)
     ?.Split('+')[0]
     ?? "unknown";

@@ -168,8 +168,8 @@ public sealed class ClientTelemetryQueue
             FullMode = BoundedChannelFullMode.DropOldest,
             SingleReader = true
         });
-        Version = System.Reflection.Assembly.GetEntryAssembly()?
-            .GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()?
+        Version = Assembly.GetEntryAssembly()?
+            .GetCustomAttribute<AssemblyInformationalVersionAttribute>()?
             .InformationalVersion?.Split('+')[0] ?? "unknown";
         using var process = System.Diagnostics.Process.GetCurrentProcess();
         ProcessAttributes = new Dictionary<string, string>

@@ -59,7 +59,7 @@ public sealed partial class ClientTelemetryReporter: BackgroundService {
             Set("user_objects", () => ReadGuiResources(process.Handle, 1));
         }
     }
-    [System.Runtime.InteropServices.DllImport("user32.dll", SetLastError = true)]
+    [DllImport("user32.dll", SetLastError = true)]
     private static extern uint GetGuiResources(IntPtr process, uint flags);
 
     internal static async Task WaitForTelemetryAsync(ChannelReader<object> reader, TimeSpan timeout, CancellationToken stoppingToken) {
